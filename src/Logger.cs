@@ -113,7 +113,7 @@ namespace NORROMEX
             }
 
             // Fall back to CSV logging
-            string logEntry = $"{timestamp},{action},{target},\"{details}\"\n";
+            string logEntry = $"{timestamp},{action},{target},\"{details.Replace("\"", "\"\"")}\"\n";
 
             lock (ConfigLock)
             {
@@ -143,7 +143,7 @@ namespace NORROMEX
             }
 
             // Fall back to CSV logging
-            string logEntry = $"{timestamp},{ip},{hostName},\"{oidName}\",{status},\"{details}\"\n";
+            string logEntry = $"{timestamp},{ip},{hostName},\"{oidName.Replace("\"", "\"\"")}\",{status},\"{details.Replace("\"", "\"\"")}\"\n";
 
             lock (SnmpAlertLock)
             {
@@ -171,7 +171,7 @@ namespace NORROMEX
             }
 
             // Fall back to CSV logging
-            string logEntry = $"{timestamp},{ip},{hostName},\"{oidName}\",CLEAR,\"{details}\"\n";
+            string logEntry = $"{timestamp},{ip},{hostName},\"{oidName.Replace("\"", "\"\"")}\",CLEAR,\"{details.Replace("\"", "\"\"")}\"\n";
 
             lock (SnmpAlertLock)
             {
@@ -454,7 +454,12 @@ namespace NORROMEX
             {
                 char c = line[i];
 
-                if (c == '"')
+                if (c == '"' && inQuotes && i + 1 < line.Length && line[i + 1] == '"')
+                {
+                    current.Append('"'); // "" inside quotes is one quote
+                    i++;
+                }
+                else if (c == '"')
                 {
                     inQuotes = !inQuotes;
                 }

@@ -200,7 +200,7 @@ namespace NORROMEX
         /// If dragged tile overlaps any neighbor, nudges it along the overlap axis
         /// so it sits at spacing distance. Returns adjusted X/Y.
         /// </summary>
-        public static (double x, double y) ResolveOverlap(
+        public static (double X, double Y) ResolveOverlap(
             FrameworkElement dragged,
             Canvas canvas,
             double x,

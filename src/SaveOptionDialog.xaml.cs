@@ -24,4 +24,6 @@ namespace NORROMEX
             DialogResult = true;
         }
     }
+
+    public enum SaveOptionResult { Cancel, Overwrite, CreateNew }
 }

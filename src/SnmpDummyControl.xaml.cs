@@ -17,40 +17,7 @@ namespace NORROMEX
 
         private void UploadMib_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            MibRepository.EnsureFolderExists();
-
-            var dlg = new OpenFileDialog
-            {
-                Filter = "MIB Files (*.my;*.mib;*.txt)|*.my;*.mib;*.txt|All Files (*.*)|*.*",
-                Title = "Select MIB file(s) to upload",
-                Multiselect = true
-            };
-
-            if (dlg.ShowDialog() != true) return;
-
-            int uploaded = 0;
-            foreach (string file in dlg.FileNames)
-            {
-                try
-                {
-                    string dest = Path.Combine(MibRepository.GetMibFolder(), Path.GetFileName(file));
-                    File.Copy(file, dest, overwrite: true);
-                    uploaded++;
-                }
-                catch (Exception ex)
-                {
-                    System.Windows.MessageBox.Show($"Failed to copy {Path.GetFileName(file)}:\n{ex.Message}",
-                        "Upload Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-                }
-            }
-
-            if (uploaded > 0)
-            {
-                var names = dlg.FileNames.Select(Path.GetFileName);
-                System.Windows.MessageBox.Show($"Uploaded {uploaded} file(s) to MIB folder:\n{string.Join("\n", names)}",
-                    "Upload Complete", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
-                Logger.LogConfig("MIB UPLOAD", "SnmpDummy", $"Uploaded {uploaded} file(s)");
-            }
+            HostCardControl.UploadMibFiles(Window.GetWindow(this));
         }
 
         private void OpenMibFolder_Click(object sender, RoutedEventArgs e)
@@ -69,10 +36,12 @@ namespace NORROMEX
 
         private void DisableSnmp_Click(object sender, RoutedEventArgs e)
         {
+            (Application.Current.MainWindow as MainWindow)?.SetSnmp(false);
         }
 
         private void ShowPanel_Click(object sender, RoutedEventArgs e)
         {
+            (Application.Current.MainWindow as MainWindow)?.SnmpPanel.ShowPanel();
         }
 
         /// <summary>

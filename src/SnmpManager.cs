@@ -272,6 +272,8 @@ namespace NORROMEX
         public List<SnmpOid> Oids { get; set; } = new();
     }
 
+    public enum SnmpVersion { V1, V2c }
+
     public class SnmpConfig
     {
         public SnmpVersion Version { get; set; } = SnmpVersion.V2c;

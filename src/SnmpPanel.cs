@@ -17,8 +17,18 @@ namespace NORROMEX
             Visibility = System.Windows.Visibility.Collapsed;
         }
 
-        public void ShowPanel() { }
-        public void HidePanel() { }
+        public void ShowPanel() => Visibility = System.Windows.Visibility.Visible;
+        public void HidePanel() => Visibility = System.Windows.Visibility.Collapsed;
+
+        private void Close_Click(object sender, System.Windows.RoutedEventArgs e) => HidePanel();
+
+        private void Write(string text)
+        {
+            OutputText.AppendText(text.EndsWith('\n') ? text : text + "\n");
+            OutputText.ScrollToEnd();
+        }
+
+        private void Write(string ip, string text) => Write(text.Contains(ip) ? text : $"[{ip}] {text.TrimStart('\n')}");
 
         public void AddHost(string ip)
         {
@@ -42,6 +52,7 @@ namespace NORROMEX
         {
             _walkResults.Clear();
             _walkCounters.Clear();
+            OutputText.Clear();
         }
 
         public void AddWalkResult(string ip, List<SnmpResult> results)
@@ -57,9 +68,10 @@ namespace NORROMEX
             return _walkResults.TryGetValue(ip, out var results) ? results : null;
         }
 
-        public void AppendOutput(string ip, string text) { }
-        public void UpdateProgress(string ip, string text) { }
-        public void SetWalkProgress(bool active) { }
+        public void AppendOutput(string ip, string text) => Write(ip, text);
+        public void UpdateProgress(string ip, string text) => Write(ip, text);
+        public void SetWalkProgress(bool active) =>
+            WalkProgress.Visibility = active ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 
         public void StreamOutput(string ip, string text)
         {
@@ -68,6 +80,7 @@ namespace NORROMEX
             var lines = text.Split('\n', StringSplitOptions.RemoveEmptyEntries);
             _walkCounters[ip] += lines.Length;
             WalkCounterChanged?.Invoke(ip, _walkCounters[ip]);
+            Write(text);
         }
 
         public int GetWalkCount(string ip) =>

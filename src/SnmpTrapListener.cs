@@ -378,4 +378,6 @@ namespace NORROMEX
         public string Oid { get; set; }
         public string Value { get; set; }
     }
+
+    public enum TrapSeverity { Info, Warning, Critical }
 }

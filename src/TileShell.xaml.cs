@@ -556,5 +556,48 @@ public partial class TileShell : UserControl
 
     private void TileContextMenu_Opened(object sender, RoutedEventArgs e)
     {
+        if (Content is HostCardControl hostCard)
+            NameBox.Text = hostCard.Host.Name;
+    }
+
+    private void NameBox_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || Content is not HostCardControl hostCard) return;
+
+        string name = NameBox.Text.Trim();
+        Logger.LogConfig("MODIFY", hostCard.HostIp, $"Renamed from '{hostCard.Host.Name}' to '{name}'");
+        hostCard.Rename(name);
+        Logger.UpdateHostNameInUptimeLogs(hostCard.HostIp, name);
+        RootGrid.ContextMenu.IsOpen = false;
+        e.Handled = true;
+    }
+
+    private void Group_Click(object sender, RoutedEventArgs e)
+    {
+        if (Window.GetWindow(this) is not MainWindow mw || Content is not HostCardControl hostCard) return;
+
+        var picker = new GroupPickerWindow(hostCard.Host.GroupId) { Owner = mw };
+        picker.GroupRenamed += mw.RenameGroup;
+        if (picker.ShowDialog() == true && picker.SelectedGroup != hostCard.Host.GroupId)
+        {
+            Logger.LogConfig("MODIFY", hostCard.HostIp, $"Group {hostCard.Host.GroupId} -> {picker.SelectedGroup}");
+            hostCard.Host.GroupId = picker.SelectedGroup;
+        }
+        mw.UpdateGroupCounts();
+    }
+
+    private void Remove_Click(object sender, RoutedEventArgs e)
+    {
+        if (Window.GetWindow(this) is not MainWindow mw || Content is not HostCardControl hostCard) return;
+
+        hostCard.Stop();
+        var snmpHost = SnmpManager.MonitoredHosts.FirstOrDefault(h => h.IP == hostCard.HostIp);
+        if (snmpHost != null)
+            SnmpManager.MonitoredHosts.Remove(snmpHost);
+        mw.SnmpPanel.RemoveHost(hostCard.HostIp);
+        mw.DeselectTile(this);
+        mw.TileCanvas.Children.Remove(this);
+        mw.UpdateGroupCounts();
+        Logger.LogConfig("REMOVE", hostCard.HostIp, "Host removed");
     }
 }

@@ -319,17 +319,21 @@ namespace NORROMEX
                 {
                     if (inDescription)
                     {
+                        // Text that starts on the line after DESCRIPTION opens with its quote
+                        string text = description == null ? rawLine.Substring(rawLine.IndexOf('"') + 1) : rawLine;
+                        description ??= "";
+
                         // Accumulate description until closing quote
-                        int closeQuote = rawLine.IndexOf('"');
+                        int closeQuote = text.IndexOf('"');
                         if (closeQuote >= 0)
                         {
-                            description += " " + rawLine.Substring(0, closeQuote).Trim();
+                            description += " " + text.Substring(0, closeQuote).Trim();
                             description = description.Trim();
                             inDescription = false;
                         }
                         else
                         {
-                            description += " " + rawLine.Trim();
+                            description += " " + text.Trim();
                         }
                         continue;
                     }
@@ -351,6 +355,11 @@ namespace NORROMEX
                                 description = afterOpen.Trim();
                                 inDescription = true;
                             }
+                        }
+                        else
+                        {
+                            description = null;
+                            inDescription = true;
                         }
                         continue;
                     }

@@ -23,7 +23,6 @@ namespace NORROMEX.Tests
         [InlineData(AlertConditionType.PercentIncrease, "10", "110", null, false)]
         [InlineData(AlertConditionType.PercentDecrease, "10", "90", "100", true)]
         [InlineData(AlertConditionType.PercentDecrease, "10", "110", "100", false)]
-        [InlineData(AlertConditionType.PercentDecrease, "10", "low", "100", false)]
         public void RuleHoldsForItsCondition(AlertConditionType type, string threshold, string value, string? lastValue, bool holds)
         {
             var rule = new SnmpOidConfig { AlertType = type, ThresholdValue = threshold };

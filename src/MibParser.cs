@@ -38,6 +38,11 @@ namespace NORROMEX
             @"^[ \t]*([\w][\w-]*)\s+OBJECT\s+IDENTIFIER\s*::=\s*\{\s*([\w][\w-]*)\s+(\d+)\s*\}",
             RegexOptions.Compiled);
 
+        // OID assignment the simple pattern misses: several sub-ids, or the assignment on the next line
+        private static readonly Regex _objectIdentifierStart = new(
+            @"^[ \t]*([a-z][\w-]*)\s+OBJECT\s+IDENTIFIER\s*(?:::=.*)?$",
+            RegexOptions.Compiled);
+
         // OBJECT-TYPE start
         private static readonly Regex _objectTypeStart = new(
             @"^[ \t]*([\w][\w-]*)\s+OBJECT-TYPE\b",
@@ -174,8 +179,9 @@ namespace NORROMEX
 
             // Q-BRIDGE-MIB structure
             Seed("dot1qBridge",  "dot1dBridge", 7);
-            Seed("dot1qTp",      "dot1qBridge", 1);
-            Seed("dot1qVlan",    "dot1qBridge", 2);
+            Seed("qBridgeMIBObjects", "dot1qBridge", 1);
+            Seed("dot1qTp",      "qBridgeMIBObjects", 2);
+            Seed("dot1qVlan",    "qBridgeMIBObjects", 4);
 
             // Q-BRIDGE forwarding database tables
             Seed("dot1qFdbTable",              "dot1qTp", 1);
@@ -190,8 +196,8 @@ namespace NORROMEX
             Seed("dot1qForwardUnregisteredEntry", "dot1qForwardUnregisteredTable", 1);
 
             // Q-BRIDGE VLAN tables
-            Seed("dot1qCurrentVlanTable",      "dot1qVlan", 1);
-            Seed("dot1qCurrentVlanEntry",      "dot1qCurrentVlanTable", 1);
+            Seed("dot1qVlanCurrentTable",      "dot1qVlan", 2);
+            Seed("dot1qVlanCurrentEntry",      "dot1qVlanCurrentTable", 1);
             Seed("dot1qVlanStaticTable",       "dot1qVlan", 3);
             Seed("dot1qVlanStaticEntry",       "dot1qVlanStaticTable", 1);
             Seed("dot1qPortVlanTable",         "dot1qVlan", 5);
@@ -240,7 +246,8 @@ namespace NORROMEX
 
             foreach (string rawLine in lines)
             {
-                string line = rawLine;
+                // Description prose starts or ends no definition
+                string line = inDescription ? string.Empty : rawLine;
                 int commentIdx = line.IndexOf("--");
                 if (commentIdx >= 0)
                     line = line.Substring(0, commentIdx);
@@ -259,6 +266,14 @@ namespace NORROMEX
                             _entries[name] = new MibEntry { Name = name, Parent = parent, Number = num, IsObjectType = false };
                     }
                     continue;
+                }
+
+                // -- 1b. Other OID assignment: the generic assignment below ends it --
+                var mOidStart = _objectIdentifierStart.Match(line);
+                if (mOidStart.Success && currentName == null && !_asnKeywords.Contains(mOidStart.Groups[1].Value))
+                {
+                    currentName = mOidStart.Groups[1].Value;
+                    currentMacro = "OBJECT IDENTIFIER";
                 }
 
                 // -- 2. Skip blocks we don't need --
@@ -527,6 +542,7 @@ namespace NORROMEX
             var parts = new List<int>();
             string? current = node;
             var visited = new HashSet<string>();
+            bool reachedRoot = false;
 
             while (!string.IsNullOrEmpty(current) && _tree.ContainsKey(current))
             {
@@ -546,13 +562,15 @@ namespace NORROMEX
                     };
                     if (rootVal >= 0)
                         parts.Insert(0, rootVal);
+                    reachedRoot = rootVal >= 0;
                     break;
                 }
 
                 current = parent;
             }
 
-            string resolved = string.Join(".", parts);
+            // A chain that stops at a parent from a module not loaded has no OID
+            string resolved = reachedRoot ? string.Join(".", parts) : string.Empty;
             _oidMap[node] = resolved;
 
             // Also update the MibEntry

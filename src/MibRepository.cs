@@ -76,6 +76,7 @@ public static class MibRepository
         EnsureFolderExists();
         if (!System.IO.Directory.Exists(MibFolderPath)) return [];
         return System.IO.Directory.GetFiles(MibFolderPath, "*.*").
+            Where(f => f != ReadmeFile).
             Where(f => f.EndsWith(".my", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".mib", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".txt", StringComparison.OrdinalIgnoreCase)).
             Select(System.IO.Path.GetFileName).ToList()!;
     }
@@ -272,26 +273,26 @@ public static class MibRepository
         AddStandardOid("1.3.6.1.2.1.17.2.15.1.8","dot1dStpPortDesignatedBridge","BridgeId","Designated bridge for this port", "network", false);
 
         // IEEE-802-DOT1Q-BRIDGE-MIB (VLANs, FDB - learned MAC addresses)
-        AddStandardOid("1.3.6.1.2.1.17.7.1.1.1","dot1qFdbDynamicCount",  "Counter32",    "Number of dynamic MAC entries in FDB", "network");
+        AddStandardOid("1.3.6.1.2.1.17.7.1.2.1.1.2","dot1qFdbDynamicCount","Counter32",  "Number of dynamic MAC entries in FDB", "network", false);
         AddStandardOid("1.3.6.1.2.1.17.7.1.2.1.1.1","dot1qFdbId",        "INTEGER",      "FDB identifier (VLAN ID)", "network", false);
         AddStandardOid("1.3.6.1.2.1.17.7.1.2.2.1.2","dot1qTpFdbPort",    "INTEGER",      "Port where MAC was learned (0=not learned)", "network", false);
         AddStandardOid("1.3.6.1.2.1.17.7.1.2.2.1.3","dot1qTpFdbStatus",  "INTEGER",      "FDB entry status (1=other 2=invalid 3=learned 4=self 5=mgmt)", "network", false);
         AddStandardOid("1.3.6.1.2.1.17.7.1.2.3.1.1","dot1qTpGroupAddress","MacAddress",  "Group/multicast MAC address", "network", false);
         AddStandardOid("1.3.6.1.2.1.17.7.1.2.3.1.2","dot1qTpGroupEgressPorts","OCTET STRING","Egress ports for group address", "network", false);
         AddStandardOid("1.3.6.1.2.1.17.7.1.2.3.1.3","dot1qTpGroupLearnt","OCTET STRING", "Ports where group was learned", "network", false);
-        AddStandardOid("1.3.6.1.2.1.17.7.1.4.1", "dot1qNumVlans",        "INTEGER",      "Number of VLANs configured", "network");
-        AddStandardOid("1.3.6.1.2.1.17.7.1.4.2", "dot1qMaxVlanId",       "INTEGER",      "Maximum VLAN ID supported", "network");
-        AddStandardOid("1.3.6.1.2.1.17.7.1.4.3", "dot1qMaxSupportedVlans","INTEGER",     "Maximum VLANs supported", "network");
-        AddStandardOid("1.3.6.1.2.1.17.7.1.4.5.1.1","dot1qVlanFdbId",   "INTEGER",      "FDB ID for VLAN", "network", false);
-        AddStandardOid("1.3.6.1.2.1.17.7.1.4.5.1.2","dot1qVlanCurrentEgressPorts","OCTET STRING","Current egress port bitmap", "network", false);
-        AddStandardOid("1.3.6.1.2.1.17.7.1.4.5.1.3","dot1qVlanCurrentUntaggedPorts","OCTET STRING","Current untagged port bitmap", "network", false);
-        AddStandardOid("1.3.6.1.2.1.17.7.1.4.5.1.4","dot1qVlanStatus",   "INTEGER",      "VLAN status (1=other 2=permanent 3=dynamicGvrp)", "network", false);
-        AddStandardOid("1.3.6.1.2.1.17.7.1.4.5.1.5","dot1qVlanCreationTime","TimeTicks", "VLAN creation time", "network", false);
+        AddStandardOid("1.3.6.1.2.1.17.7.1.1.4", "dot1qNumVlans",        "INTEGER",      "Number of VLANs configured", "network");
+        AddStandardOid("1.3.6.1.2.1.17.7.1.1.2", "dot1qMaxVlanId",       "INTEGER",      "Maximum VLAN ID supported", "network");
+        AddStandardOid("1.3.6.1.2.1.17.7.1.1.3", "dot1qMaxSupportedVlans","INTEGER",     "Maximum VLANs supported", "network");
+        AddStandardOid("1.3.6.1.2.1.17.7.1.4.2.1.3","dot1qVlanFdbId",   "INTEGER",      "FDB ID for VLAN", "network", false);
+        AddStandardOid("1.3.6.1.2.1.17.7.1.4.2.1.4","dot1qVlanCurrentEgressPorts","OCTET STRING","Current egress port bitmap", "network", false);
+        AddStandardOid("1.3.6.1.2.1.17.7.1.4.2.1.5","dot1qVlanCurrentUntaggedPorts","OCTET STRING","Current untagged port bitmap", "network", false);
+        AddStandardOid("1.3.6.1.2.1.17.7.1.4.2.1.6","dot1qVlanStatus",   "INTEGER",      "VLAN status (1=other 2=permanent 3=dynamicGvrp)", "network", false);
+        AddStandardOid("1.3.6.1.2.1.17.7.1.4.2.1.7","dot1qVlanCreationTime","TimeTicks", "VLAN creation time", "network", false);
         AddStandardOid("1.3.6.1.2.1.17.7.1.4.3.1.1","dot1qVlanStaticName","DisplayString","VLAN name", "network", false);
         AddStandardOid("1.3.6.1.2.1.17.7.1.4.3.1.2","dot1qVlanStaticEgressPorts","OCTET STRING","Static egress ports", "network", false);
         AddStandardOid("1.3.6.1.2.1.17.7.1.4.3.1.4","dot1qVlanStaticUntaggedPorts","OCTET STRING","Static untagged ports", "network", false);
         AddStandardOid("1.3.6.1.2.1.17.7.1.4.3.1.5","dot1qVlanStaticRowStatus","INTEGER","Row status (1=active 2=notInService 3=notReady)", "network", false);
-        AddStandardOid("1.3.6.1.2.1.17.7.1.4.5.1.6","dot1qPvid",         "INTEGER",      "Port VLAN ID (native VLAN for port)", "network", false);
+        AddStandardOid("1.3.6.1.2.1.17.7.1.4.5.1.1","dot1qPvid",         "INTEGER",      "Port VLAN ID (native VLAN for port)", "network", false);
 
         // RSTP-MIB (IEEE 802.1w)
         AddStandardOid("1.3.6.1.2.1.134.1.1.1","rstpProtocolVersion",    "INTEGER",      "RSTP version (0=stp 2=rstp)", "network");

@@ -34,7 +34,8 @@ namespace NORROMEX.Tests
                 STATUS      current
                 DESCRIPTION
                     "Speed of the port,
-                    in bits per second."
+                    in bits per second, as the
+                    ifSpeed OBJECT-TYPE gives it."
                 ::= { portEntry 2 }
             deepName OBJECT-TYPE
                 SYNTAX      DisplayString
@@ -42,6 +43,11 @@ namespace NORROMEX.Tests
                 STATUS      current
                 DESCRIPTION "Name under a multi-level assignment"
                 ::= { enterprises 99999 5 1 }
+            vendorRoot OBJECT IDENTIFIER ::= { enterprises 99999 9 }
+            vendorSensors OBJECT IDENTIFIER
+                ::= { vendorRoot 2 }
+            vlanColumn OBJECT IDENTIFIER ::= { dot1qVlanCurrentEntry 4 }
+            orphanNode OBJECT IDENTIFIER ::= { moduleNotLoaded 3 }
             END
             """;
 
@@ -61,8 +67,11 @@ namespace NORROMEX.Tests
             Assert.False(entries["portTable"].IsScalar);
             Assert.Equal("1.3.6.1.4.1.99999.2.1.2", entries["portSpeed"].FullOid);
             Assert.False(entries["portSpeed"].IsScalar);
-            Assert.Equal("Speed of the port, in bits per second.", entries["portSpeed"].Description);
+            Assert.Equal("Speed of the port, in bits per second, as the ifSpeed OBJECT-TYPE gives it.", entries["portSpeed"].Description);
             Assert.Equal("1.3.6.1.4.1.99999.5.1", entries["deepName"].FullOid);
+            Assert.Equal("1.3.6.1.4.1.99999.9.2", entries["vendorSensors"].FullOid);
+            Assert.Equal("1.3.6.1.2.1.17.7.1.4.2.1.4", entries["vlanColumn"].FullOid);
+            Assert.Empty(entries["orphanNode"].FullOid!);
             Assert.Equal("1.3.6.1.4.1.99999.1.0", parser.GetOidForGet("probeTemp"));
             Assert.Equal("1.3.6.1.4.1.99999.2.1.2", parser.GetOidForGet("portSpeed"));
             Assert.Null(parser.GetOidForGet("noSuchObject"));
@@ -83,6 +92,7 @@ namespace NORROMEX.Tests
             Assert.Equal("sysName", MibRepository.GetByOid("1.3.6.1.2.1.1.5")?.Name);
             Assert.Equal("sysName", MibRepository.GetByOid("1.3.6.1.2.1.1.5.0")?.Name);
             Assert.Equal("ifOperStatus", MibRepository.GetByOid("1.3.6.1.2.1.2.2.1.8.3")?.Name);
+            Assert.Equal("dot1qPvid", MibRepository.GetByOid("1.3.6.1.2.1.17.7.1.4.5.1.1.3")?.Name);
             Assert.Null(MibRepository.GetByOid("1.3.6.1.4.1.99999.42.7"));
         }
 

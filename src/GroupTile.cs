@@ -27,7 +27,7 @@ namespace NORROMEX
         public int Total
         {
             get => _total;
-            set { _total = value; OnPropertyChanged(); OnPropertyChanged(nameof(Offline)); OnPropertyChanged(nameof(ToolTipText)); OnPropertyChanged(nameof(ToolTipTotalBrush)); OnPropertyChanged(nameof(PillOfflineBrush)); }
+            set { _total = value; OnPropertyChanged(); OnPropertyChanged(nameof(Offline)); OnPropertyChanged(nameof(PillText)); OnPropertyChanged(nameof(ToolTipText)); OnPropertyChanged(nameof(ToolTipTotalBrush)); OnPropertyChanged(nameof(PillOfflineBrush)); }
         }
 
         public int Offline => Total - Online;

@@ -112,7 +112,7 @@ namespace NORROMEX
         public static void SaveSession(List<HostData> hosts, string? filePath = null)
         {
             var path = filePath ?? AutoSaveFile;
-            LastSavedPath = path;
+            if (filePath != null) LastSavedPath = path; // an auto-save keeps the user's file
 
             var sessionData = new SessionData
             {

@@ -63,6 +63,7 @@ namespace NORROMEX
         public static void Start(int port = 162)
         {
             if (_isRunning) return;
+            _isRunning = true;
             _port = port;
 
             _listenerThread = new Thread(ListenerLoop)
@@ -78,7 +79,6 @@ namespace NORROMEX
             try
             {
                 _udpClient = new UdpClient(_port);
-                _isRunning = true;
 
                 while (_isRunning)
                 {
@@ -88,7 +88,7 @@ namespace NORROMEX
                         byte[] data = _udpClient.Receive(ref remoteEP);
                         string senderIp = remoteEP.Address.ToString();
 
-                        ProcessPacket(data, senderIp);
+                        ProcessPacket(data, senderIp, remoteEP);
                     }
                     catch (SocketException) when (!_isRunning)
                     {
@@ -126,7 +126,7 @@ namespace NORROMEX
         /// <summary>
         /// 解析 SNMP 消息并支持 v1 / v2c / v3 Trap
         /// </summary>
-        private static void ProcessPacket(byte[] data, string senderIp)
+        private static void ProcessPacket(byte[] data, string senderIp, IPEndPoint sender)
         {
             try
             {
@@ -144,6 +144,10 @@ namespace NORROMEX
                     }
                     else if (msg is InformRequestMessage informReq)
                     {
+                        // The sender repeats an inform until it is answered
+                        byte[] response = new ResponseMessage(informReq.RequestId(), informReq.Version, informReq.Community(),
+                            ErrorCode.NoError, 0, informReq.Variables()).ToBytes();
+                        _udpClient?.Send(response, response.Length, sender);
                         HandleInform(informReq, senderIp);
                     }
                 }
@@ -175,7 +179,7 @@ namespace NORROMEX
             };
 
             // 映射通用 Trap 类型到标准 OID
-            trap.TrapOid = MapGenericTrap(msg.Generic, trap.Enterprise);
+            trap.TrapOid = MapGenericTrap(msg.Generic, trap.Enterprise, trap.SpecificTrap);
             trap.Description = GetTrapDescription(trap.TrapOid, trap.Enterprise);
             trap.Severity = ClassifySeverity(trap);
 
@@ -243,14 +247,14 @@ namespace NORROMEX
         /// <summary>
         /// 将 SNMPv1 Generic Trap Code 映射到标准 OID
         /// </summary>
-        private static string MapGenericTrap(GenericCode generic, string enterprise) => generic switch
+        private static string MapGenericTrap(GenericCode generic, string enterprise, int specific) => generic switch
         {
             GenericCode.ColdStart => "1.3.6.1.6.3.1.1.5.1",
             GenericCode.WarmStart => "1.3.6.1.6.3.1.1.5.2",
             GenericCode.LinkDown => "1.3.6.1.6.3.1.1.5.3",
             GenericCode.LinkUp => "1.3.6.1.6.3.1.1.5.4",
             GenericCode.AuthenticationFailure => "1.3.6.1.6.3.1.1.5.5",
-            GenericCode.EnterpriseSpecific => enterprise, // enterprise-specific trap, use enterprise OID
+            GenericCode.EnterpriseSpecific => $"{enterprise}.0.{specific}", // enterprise-specific trap: enterprise.0.specific (RFC 3584)
             _ => enterprise
         };
 

@@ -1,5 +1,5 @@
-// Stand-in for Lextm.SharpSnmpLib (see SnmpData.cs): SNMP v1/v2c GET, walk by GetNext, and the
-// parsing of received traps and informs. SNMPv3 is out of its scope.
+// Stand-in for Lextm.SharpSnmpLib (see SnmpData.cs): SNMP v1/v2c GET, walk by GetNext, the
+// parsing of received traps and informs, and the response to an inform. SNMPv3 is out of its scope.
 using System.Net;
 using System.Net.Sockets;
 using Lextm.SharpSnmpLib.Security;
@@ -46,9 +46,37 @@ namespace Lextm.SharpSnmpLib.Messaging
 
     public sealed class InformRequestMessage : ISnmpMessage
     {
+        private readonly int _requestId;
+        private readonly OctetString _community;
         private readonly IList<Variable> _variables;
-        internal InformRequestMessage(IList<Variable> variables) => _variables = variables;
+
+        internal InformRequestMessage(int requestId, VersionCode version, OctetString community, IList<Variable> variables)
+        {
+            _requestId = requestId;
+            Version = version;
+            _community = community;
+            _variables = variables;
+        }
+
+        public VersionCode Version { get; }
+        public int RequestId() => _requestId;
+        public OctetString Community() => _community;
         public IList<Variable> Variables() => _variables;
+    }
+
+    public sealed class ResponseMessage : ISnmpMessage
+    {
+        private readonly IList<Variable> _variables;
+        private readonly byte[] _bytes;
+
+        public ResponseMessage(int requestId, VersionCode version, OctetString community, ErrorCode error, int index, IList<Variable> variables)
+        {
+            _variables = variables;
+            _bytes = Pdu.Encode(version, community, Pdu.Response, requestId, variables, (int)error, index);
+        }
+
+        public IList<Variable> Variables() => _variables;
+        public byte[] ToBytes() => _bytes;
     }
 
     /// <summary>One decoded v1/v2c message: its PDU type and fields.</summary>
@@ -57,6 +85,8 @@ namespace Lextm.SharpSnmpLib.Messaging
         internal const int GetRequest = 0xA0, GetNextRequest = 0xA1, Response = 0xA2, TrapV1 = 0xA4, InformRequest = 0xA6, TrapV2 = 0xA7;
 
         internal int Type;
+        internal VersionCode Version;
+        internal OctetString Community = null!;
         internal int RequestId;
         internal int ErrorStatus;
         internal ObjectIdentifier? Enterprise;
@@ -64,26 +94,28 @@ namespace Lextm.SharpSnmpLib.Messaging
         internal int Specific;
         internal List<Variable> Variables = new();
 
-        internal static byte[] Encode(VersionCode version, OctetString community, int type, int requestId, IEnumerable<Variable> variables) =>
+        // A variable that came in goes back as it was received; a requested one goes with a Null value
+        internal static byte[] Encode(VersionCode version, OctetString community, int type, int requestId, IEnumerable<Variable> variables,
+            int errorStatus = 0, int errorIndex = 0) =>
             Ber.Tlv(0x30,
                 Ber.Integer((int)version),
                 Ber.Tlv(0x04, community.Raw),
                 Ber.Tlv(type,
                     Ber.Integer(requestId),
-                    Ber.Integer(0),
-                    Ber.Integer(0),
-                    Ber.Tlv(0x30, variables.Select(v => Ber.Tlv(0x30, Ber.Oid(v.Id.Arcs), Ber.Tlv(0x05))).ToArray())));
+                    Ber.Integer(errorStatus),
+                    Ber.Integer(errorIndex),
+                    Ber.Tlv(0x30, variables.Select(v => v.Encoded ?? Ber.Tlv(0x30, Ber.Oid(v.Id.Arcs), Ber.Tlv(0x05))).ToArray())));
 
         internal static Pdu Decode(BerReader message)
         {
             int version = message.ReadInt();
             if (version != (int)VersionCode.V1 && version != (int)VersionCode.V2)
                 throw new NotSupportedException($"SNMP version code {version} is not supported (v1 and v2c only)");
-            message.Read(); // community
+            var community = new OctetString(message.Read().Content);
 
             var (type, content) = message.Read();
             var body = new BerReader(content);
-            var pdu = new Pdu { Type = type };
+            var pdu = new Pdu { Type = type, Version = (VersionCode)version, Community = community };
             if (type == TrapV1)
             {
                 pdu.Enterprise = new ObjectIdentifier(Ber.OidArcs(body.Read().Content));
@@ -102,10 +134,11 @@ namespace Lextm.SharpSnmpLib.Messaging
             var bindings = body.ReadSequence();
             while (bindings.HasMore)
             {
-                var binding = bindings.ReadSequence();
+                var encoded = bindings.Read().Content;
+                var binding = new BerReader(encoded);
                 var id = new ObjectIdentifier(Ber.OidArcs(binding.Read().Content));
                 var (tag, value) = binding.Read();
-                pdu.Variables.Add(new Variable(id, Ber.Decode(tag, value)));
+                pdu.Variables.Add(new Variable(id, Ber.Decode(tag, value)) { Encoded = Ber.Tlv(0x30, encoded) });
             }
             return pdu;
         }
@@ -126,7 +159,7 @@ namespace Lextm.SharpSnmpLib.Messaging
                 else if (pdu.Type == Pdu.TrapV2)
                     messages.Add(new TrapV2Message(pdu.Variables));
                 else if (pdu.Type == Pdu.InformRequest)
-                    messages.Add(new InformRequestMessage(pdu.Variables));
+                    messages.Add(new InformRequestMessage(pdu.RequestId, pdu.Version, pdu.Community, pdu.Variables));
             }
             return messages;
         }

@@ -163,8 +163,9 @@ namespace NORROMEX
                 string value = watch.Slot.LastValue ?? "";
                 bool holds = watch.Rule.IsTriggered(value, watch.Previous);
                 watch.Previous = value;
+                if (!holds) watch.Acknowledged = false;
 
-                if (holds && !watch.Active)
+                if (holds && !watch.Active && !watch.Acknowledged)
                 {
                     watch.Active = true;
                     Logger.LogSnmpAlert(Host.IP, DisplayName, watch.Rule.Name, watch.Rule.AlertMessage, value);
@@ -192,6 +193,7 @@ namespace NORROMEX
             foreach (var watch in _watches.Where(w => w.Active))
             {
                 watch.Active = false;
+                watch.Acknowledged = true; // silent until its condition stops holding
                 Logger.LogSnmpClear(Host.IP, DisplayName, watch.Rule.Name, "Acknowledged");
             }
             ShowAlertCount();
@@ -280,12 +282,14 @@ namespace NORROMEX
             if (dlg.ShowDialog(owner) != true) return;
 
             int uploaded = 0;
+            var copied = new List<string>();
             foreach (string file in dlg.FileNames)
             {
                 try
                 {
                     string dest = Path.Combine(MibRepository.GetMibFolder(), Path.GetFileName(file));
                     File.Copy(file, dest, overwrite: true);
+                    copied.Add(Path.GetFileName(file));
                     uploaded++;
                 }
                 catch (Exception ex)
@@ -297,8 +301,7 @@ namespace NORROMEX
 
             if (uploaded > 0)
             {
-                var names = dlg.FileNames.Select(Path.GetFileName);
-                System.Windows.MessageBox.Show($"Uploaded {uploaded} file(s) to MIB folder:\n{string.Join("\n", names)}",
+                System.Windows.MessageBox.Show($"Uploaded {uploaded} file(s) to MIB folder:\n{string.Join("\n", copied)}",
                     "Upload Complete", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                 Logger.LogConfig("MIB UPLOAD", "SnmpDummy", $"Uploaded {uploaded} file(s)");
             }
@@ -311,6 +314,7 @@ namespace NORROMEX
             public DateTime Seen { get; set; }
             public string? Previous { get; set; }
             public bool Active { get; set; }
+            public bool Acknowledged { get; set; }
         }
     }
 }

@@ -87,7 +87,7 @@ namespace NORROMEX
             }
 
             // Fall back to CSV logging
-            string logEntry = $"{timestamp},{ip},{hostName},{status},{responseTimeStr}\n";
+            string logEntry = $"{timestamp},{ip},\"{hostName.Replace("\"", "\"\"")}\",{status},{responseTimeStr}\n";
 
             lock (UptimeLock)
             {
@@ -143,7 +143,7 @@ namespace NORROMEX
             }
 
             // Fall back to CSV logging
-            string logEntry = $"{timestamp},{ip},{hostName},\"{oidName.Replace("\"", "\"\"")}\",{status},\"{details.Replace("\"", "\"\"")}\"\n";
+            string logEntry = $"{timestamp},{ip},\"{hostName.Replace("\"", "\"\"")}\",\"{oidName.Replace("\"", "\"\"")}\",{status},\"{details.Replace("\"", "\"\"")}\"\n";
 
             lock (SnmpAlertLock)
             {
@@ -171,7 +171,7 @@ namespace NORROMEX
             }
 
             // Fall back to CSV logging
-            string logEntry = $"{timestamp},{ip},{hostName},\"{oidName.Replace("\"", "\"\"")}\",CLEAR,\"{details.Replace("\"", "\"\"")}\"\n";
+            string logEntry = $"{timestamp},{ip},\"{hostName.Replace("\"", "\"\"")}\",\"{oidName.Replace("\"", "\"\"")}\",CLEAR,\"{details.Replace("\"", "\"\"")}\"\n";
 
             lock (SnmpAlertLock)
             {
@@ -201,7 +201,7 @@ namespace NORROMEX
                 {
                     if (string.IsNullOrWhiteSpace(line)) continue;
 
-                    var parts = line.Split(',');
+                    var parts = ParseCsvLine(line);
                     if (parts.Length >= 5)
                     {
                         logs.Add(new SessionManager.UptimeLogEntry
@@ -249,7 +249,7 @@ namespace NORROMEX
                             Timestamp = parts[0],
                             Action = parts[1],
                             Target = parts[2],
-                            Details = parts[3].Trim('"')
+                            Details = parts[3]
                         });
                     }
                 }
@@ -268,7 +268,7 @@ namespace NORROMEX
 
                 foreach (var log in _currentSession.UptimeLogs.OrderByDescending(l => l.Timestamp))
                 {
-                    sb.AppendLine($"{log.Timestamp},{log.IPAddress},{log.HostName},{log.Status},{log.ResponseTime}");
+                    sb.AppendLine($"{log.Timestamp},{log.IPAddress},\"{log.HostName.Replace("\"", "\"\"")}\",{log.Status},{log.ResponseTime}");
                 }
 
                 File.WriteAllText(destinationPath, sb.ToString());
@@ -375,9 +375,9 @@ namespace NORROMEX
                             Timestamp = parts[0],
                             IPAddress = parts[1],
                             HostName = parts[2],
-                            OidName = parts[3].Trim('"'),
+                            OidName = parts[3],
                             Status = parts[4],
-                            Details = parts[5].Trim('"')
+                            Details = parts[5]
                         });
                     }
                 }
@@ -398,7 +398,7 @@ namespace NORROMEX
                 {
                     string escapedDetails = log.Details.Replace("\"", "\"\"");
                     string escapedOidName = log.OidName.Replace("\"", "\"\"");
-                    sb.AppendLine($"{log.Timestamp},{log.IPAddress},{log.HostName},\"{escapedOidName}\",{log.Status},\"{escapedDetails}\"");
+                    sb.AppendLine($"{log.Timestamp},{log.IPAddress},\"{log.HostName.Replace("\"", "\"\"")}\",\"{escapedOidName}\",{log.Status},\"{escapedDetails}\"");
                 }
 
                 File.WriteAllText(destinationPath, sb.ToString());

@@ -113,6 +113,7 @@ namespace NORROMEX
 
                     lock (_lock)
                     {
+                        Stop(); // a sound started just before this one
                         _activeReader = reader;
                         _activeDevice = device;
                     }

@@ -108,6 +108,10 @@ public partial class TileShell : UserControl
                     _originalZIndexes[tile] = Panel.GetZIndex(tile);
                     Panel.SetZIndex(tile, zBase + offset);
 
+                    // The last drop's animations hold their end values until they are removed
+                    tile.ScaleXform.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+                    tile.ScaleXform.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+                    tile.Shadow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.BlurRadiusProperty, null);
                     tile.ScaleXform.ScaleX = tile.ScaleXform.ScaleY = 1.03;
                     tile.Shadow.BlurRadius = 12;
                     tile.Shadow.Color = Color.FromRgb(0, 255, 255);
@@ -296,8 +300,8 @@ public partial class TileShell : UserControl
         if (!_isDragging)
             return;
 
-        ReleaseMouseCapture();
         _isDragging = false;
+        ReleaseMouseCapture();
 
         var mw = Window.GetWindow(this) as MainWindow;
         if (mw != null)
@@ -333,6 +337,14 @@ public partial class TileShell : UserControl
                 MagneticAlignmentHelper.ClearAllVisuals(clearCanvas);
             AnyGroupDragging = false;
         }
+    }
+
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        base.OnLostMouseCapture(e);
+        // Capture lost mid-drag (e.g. the window was deactivated): drop the group where it is
+        if (_isDragging)
+            OnMouseLeftButtonUp(new MouseButtonEventArgs(e.MouseDevice, e.Timestamp, MouseButton.Left));
     }
 
     private void AnimateDrop()

@@ -56,7 +56,7 @@ namespace NORROMEX.Tests
 
             var lines = File.ReadAllLines(export);
             Assert.Equal("Timestamp,IPAddress,HostName,OidName,Status,Details", lines[0]);
-            Assert.Contains("10.0.0.7,probe,\"temp\",ALERT,\"Hot (Value: 80)\"", lines[1]);
+            Assert.Contains("10.0.0.7,\"probe\",\"temp\",ALERT,\"Hot (Value: 80)\"", lines[1]);
             Assert.Empty(Logger.GetSnmpAlertLogs());
         }
     }

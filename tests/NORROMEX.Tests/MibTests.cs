@@ -34,8 +34,7 @@ namespace NORROMEX.Tests
                 STATUS      current
                 DESCRIPTION
                     "Speed of the port,
-                    in bits per second, as the
-                    ifSpeed OBJECT-TYPE gives it."
+                    in bits per second."
                 ::= { portEntry 2 }
             deepName OBJECT-TYPE
                 SYNTAX      DisplayString
@@ -67,7 +66,7 @@ namespace NORROMEX.Tests
             Assert.False(entries["portTable"].IsScalar);
             Assert.Equal("1.3.6.1.4.1.99999.2.1.2", entries["portSpeed"].FullOid);
             Assert.False(entries["portSpeed"].IsScalar);
-            Assert.Equal("Speed of the port, in bits per second, as the ifSpeed OBJECT-TYPE gives it.", entries["portSpeed"].Description);
+            Assert.Equal("Speed of the port, in bits per second.", entries["portSpeed"].Description);
             Assert.Equal("1.3.6.1.4.1.99999.5.1", entries["deepName"].FullOid);
             Assert.Equal("1.3.6.1.4.1.99999.9.2", entries["vendorSensors"].FullOid);
             Assert.Equal("1.3.6.1.2.1.17.7.1.4.2.1.4", entries["vlanColumn"].FullOid);

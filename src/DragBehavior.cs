@@ -186,7 +186,7 @@ namespace NORROMEX
                 proposedX = Math.Max(0, resolved.X);
                 proposedY = Math.Max(0, resolved.Y);
 
-                var parentScroll = ((FrameworkElement)canvas).Parent as FrameworkElement;
+                var parentScroll = canvas.Parent as FrameworkElement;
                 if (parentScroll != null && parentScroll.ActualWidth > 0)
                 {
                     var maxX = parentScroll.ActualWidth - draggedElement.ActualWidth;
@@ -222,7 +222,7 @@ namespace NORROMEX
 
             if (draggedElement.Parent is Canvas canvas)
             {
-                int index = draggedElement is TileShell drsh && drsh.DragInfo != null ? drsh.DragInfo.Index : 0;
+                int index = draggedElement is TileShell tile && tile.DragInfo != null ? tile.DragInfo.Index : 0;
                 Panel.SetZIndex(draggedElement, index);
                 draggedElement.Opacity = 1;
 

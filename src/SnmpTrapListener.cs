@@ -170,7 +170,7 @@ namespace NORROMEX
                 Version = "v1",
                 Enterprise = msg.Enterprise.ToString(),
                 GenericTrap = (int)msg.Generic,
-                SpecificTrap = (int)msg.Specific,
+                SpecificTrap = msg.Specific,
                 Variables = msg.Variables()?.Select(v => new TrapVariable
                 {
                     Oid = v.Id.ToString(),

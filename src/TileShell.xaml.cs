@@ -128,7 +128,7 @@ public partial class TileShell : UserControl
                 }
                 else
                 {
-                    Panel.SetZIndex((UIElement)tileObj, zBase + offset);
+                    Panel.SetZIndex(tileObj, zBase + offset);
                 }
                 offset++;
             }
@@ -315,7 +315,7 @@ public partial class TileShell : UserControl
                     else
                         Panel.SetZIndex(tile, 0);
 
-                    (tile as TileShell)?.AnimateDrop();
+                    tile.AnimateDrop();
 
                     if (_dragBehaviorDisabled.Contains(tile))
                     {
@@ -325,7 +325,7 @@ public partial class TileShell : UserControl
                 }
                 else
                 {
-                    Panel.SetZIndex((UIElement)tileObj, 0);
+                    Panel.SetZIndex(tileObj, 0);
                 }
             }
 
@@ -379,11 +379,11 @@ public partial class TileShell : UserControl
 
         if (Content is SnmpDummyControl)
         {
-            var D = (Content as FrameworkElement)?.FindName("RootBorder") as Border;
-            if (D?.ContextMenu != null)
+            var rootBorder = (Content as FrameworkElement)?.FindName("RootBorder") as Border;
+            if (rootBorder?.ContextMenu != null)
             {
-                D.ContextMenu.PlacementTarget = Content as UIElement;
-                D.ContextMenu.IsOpen = true;
+                rootBorder.ContextMenu.PlacementTarget = Content as UIElement;
+                rootBorder.ContextMenu.IsOpen = true;
             }
             e.Handled = true;
             return;

@@ -443,20 +443,20 @@ namespace NORROMEX
 
             if (!IsEnabled || _suppressed) return;
 
-            double cw = canvas.ActualHeight;
-            double ch = canvas.ActualWidth;
-            if (!double.IsNaN(canvas.Height) && canvas.Height > cw) cw = canvas.Height;
-            if (cw <= 0) cw = 600;
-            if (ch <= 0) ch = 800;
+            double canvasHeight = canvas.ActualHeight;
+            double canvasWidth = canvas.ActualWidth;
+            if (!double.IsNaN(canvas.Height) && canvas.Height > canvasHeight) canvasHeight = canvas.Height;
+            if (canvasHeight <= 0) canvasHeight = 600;
+            if (canvasWidth <= 0) canvasWidth = 800;
 
             // ----- GUIDE LINES -----
             if (result.GuideX >= 0)
             {
-                AddOverlay(canvas, MakeGuideLine(result.GuideX, 0, result.GuideX, cw, result.SnappedX));
+                AddOverlay(canvas, MakeGuideLine(result.GuideX, 0, result.GuideX, canvasHeight, result.SnappedX));
             }
             if (result.GuideY >= 0)
             {
-                AddOverlay(canvas, MakeGuideLine(0, result.GuideY, ch, result.GuideY, result.SnappedY));
+                AddOverlay(canvas, MakeGuideLine(0, result.GuideY, canvasWidth, result.GuideY, result.SnappedY));
             }
 
             // ----- TARGET GLOW HALOS (track snapped target per axis) -----

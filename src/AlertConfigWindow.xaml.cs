@@ -148,15 +148,15 @@ namespace NORROMEX
         private void AlertTypeCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             if (ThresholdGrid == null) return;
-            int type = AlertTypeCombo.SelectedIndex;
-            ThresholdGrid.Visibility = type == 0 ? Visibility.Collapsed : Visibility.Visible;
+            var type = (AlertConditionType)AlertTypeCombo.SelectedIndex;
+            ThresholdGrid.Visibility = type == AlertConditionType.ValueChanged ? Visibility.Collapsed : Visibility.Visible;
             if (ThresholdLabel != null)
             {
                 ThresholdLabel.Text = type switch
                 {
-                    1 or 2 => "Threshold value:",
-                    3 or 4 => "Match value:",
-                    5 or 6 => "Percentage %:",
+                    AlertConditionType.GreaterThan or AlertConditionType.LessThan => "Threshold value:",
+                    AlertConditionType.Equal or AlertConditionType.NotEqual => "Match value:",
+                    AlertConditionType.PercentIncrease or AlertConditionType.PercentDecrease => "Percentage %:",
                     _ => "Value:"
                 };
             }
@@ -179,7 +179,7 @@ namespace NORROMEX
         private void SoundCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             if (CustomSoundGrid == null) return;
-            CustomSoundGrid.Visibility = SoundCombo.SelectedIndex == 3 ? Visibility.Visible : Visibility.Collapsed;
+            CustomSoundGrid.Visibility = SoundCombo.SelectedIndex == (int)SnmpAlertSound.AlertType.CustomFile ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void BrowseSound_Click(object sender, RoutedEventArgs e)
@@ -198,12 +198,12 @@ namespace NORROMEX
 
         private void Save_Click(object sender, RoutedEventArgs e)
         {
-            if (AlertTypeCombo.SelectedIndex > 0 && string.IsNullOrWhiteSpace(ThresholdText.Text))
+            if (AlertTypeCombo.SelectedIndex > (int)AlertConditionType.ValueChanged && string.IsNullOrWhiteSpace(ThresholdText.Text))
             {
                 MessageBox.Show("Please enter a threshold value.", "Validation", System.Windows.MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            if (SoundCombo.SelectedIndex == 3 && string.IsNullOrEmpty(_customSoundPath))
+            if (SoundCombo.SelectedIndex == (int)SnmpAlertSound.AlertType.CustomFile && string.IsNullOrEmpty(_customSoundPath))
             {
                 MessageBox.Show("Please select a custom sound file.", "Validation", System.Windows.MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
